@@ -42,8 +42,8 @@ public static class RawSpecificationExtensions
 
         // Only a connection opened here is closed afterwards. One that was already open stays open
         // for the context.
-        var opened = command.Connection.State == ConnectionState.Open;
-        if (!opened)
+        var wasOpen = command.Connection.State == ConnectionState.Open;
+        if (!wasOpen)
             await command.Connection.OpenAsync(ct);
 
         try
@@ -61,7 +61,7 @@ public static class RawSpecificationExtensions
         }
         finally
         {
-            if (!opened)
+            if (!wasOpen)
                 await command.Connection.CloseAsync();
         }
     }
@@ -92,8 +92,8 @@ public static class RawSpecificationExtensions
         if (command.Connection is null)
             throw new InvalidOperationException("Объект соединения не найден");
 
-        var opened = command.Connection.State == ConnectionState.Open;
-        if (!opened)
+        var wasOpen = command.Connection.State == ConnectionState.Open;
+        if (!wasOpen)
             await command.Connection.OpenAsync(ct);
 
         try
@@ -112,7 +112,7 @@ public static class RawSpecificationExtensions
         }
         finally
         {
-            if (!opened)
+            if (!wasOpen)
                 await command.Connection.CloseAsync();
         }
     }
@@ -143,8 +143,8 @@ public static class RawSpecificationExtensions
         if (command.Connection is null)
             throw new InvalidOperationException("Объект соединения не найден");
 
-        var opened = command.Connection.State == ConnectionState.Open;
-        if (!opened)
+        var wasOpen = command.Connection.State == ConnectionState.Open;
+        if (!wasOpen)
             await command.Connection.OpenAsync(ct);
 
         try
@@ -153,7 +153,7 @@ public static class RawSpecificationExtensions
         }
         finally
         {
-            if (!opened)
+            if (!wasOpen)
                 await command.Connection.CloseAsync();
         }
     }
